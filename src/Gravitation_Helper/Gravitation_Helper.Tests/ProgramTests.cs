@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
@@ -14,7 +15,13 @@ namespace Gravitation_Helper.Tests
     {
         static ProgramTests()
         {
-            Thread Service = new Thread(() => Assembly.Load("Gravitation_Helper").EntryPoint.Invoke(null, null));
+            // The service runs as on a machine whose culture writes a decimal comma and a Unicode minus (Swedish);
+            // the game still reads and writes a dot and an ASCII minus.
+            Thread Service = new Thread(() =>
+            {
+                CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("sv-SE");
+                Assembly.Load("Gravitation_Helper").EntryPoint.Invoke(null, null);
+            });
             Service.IsBackground = true;
             Service.Start();
         }
@@ -91,7 +98,7 @@ namespace Gravitation_Helper.Tests
             Game.Ask("WORLD 5 1 100 0 0 0 1");
             string[] Reply = Game.Ask("CALC C 3 0 0 2 1").Split(' ');
             Assert.Equal(new[] { "CALC", "C", "5" }, Reply[..3]);
-            Assert.Equal(-2.0 * 100 / 9 + 2.0 * 50 / 49, double.Parse(Reply[3]), 1e-9);
+            Assert.Equal(-2.0 * 100 / 9 + 2.0 * 50 / 49, double.Parse(Reply[3], CultureInfo.InvariantCulture), 1e-9);
             Assert.Equal(new[] { "0", "0" }, Reply[4..]);
         }
 
@@ -132,6 +139,10 @@ namespace Gravitation_Helper.Tests
             Assert.Equal("ACK -20", Game.Ask("WORLD -2e+1x 1 1 0 0 0 1"));
             Assert.Equal("ACK 0", Game.Ask("WORLD abc 1 1 0 0 0 1"));
             Assert.Equal("CALC C 7 -4.5 0 0", Game.Ask("CALC C 1 0 0 1.5.5 1"));
+            // A negative id comes back with an ASCII minus in every reply.
+            Game.Ask("WORLD -3 1 1 50 0 0 1");
+            Assert.Equal("PARENT P -3", Game.Ask("PARENT P 49 0 0"));
+            Assert.StartsWith("CALC C -3 ", Game.Ask("CALC C 49 0 0 1 1"));
         }
     }
 }

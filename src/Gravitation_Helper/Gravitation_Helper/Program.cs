@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 
@@ -77,7 +78,7 @@ namespace Gravitation_Helper
                                     OutZ += (TempZ / TempDist) * Accel * Total_Distance;
 
                                 }
-                                string ToOut1 = Command[0] + " " + Command[1] + " " + (MaxImpact == null ? "0" : MaxImpact.ObjectID.ToString()) + " " + OutX.ToString() + " " + OutY.ToString() + " " + OutZ.ToString() + "\r\n";
+                                string ToOut1 = Command[0] + " " + Command[1] + " " + (MaxImpact == null ? "0" : MaxImpact.ObjectID.ToString(CultureInfo.InvariantCulture)) + " " + OutX.ToString(CultureInfo.InvariantCulture) + " " + OutY.ToString(CultureInfo.InvariantCulture) + " " + OutZ.ToString(CultureInfo.InvariantCulture) + "\r\n";
                                 Incoming.GetStream().Write(Encoding.ASCII.GetBytes(ToOut1), 0, ToOut1.Length);
                             }
                             break;
@@ -103,7 +104,7 @@ namespace Gravitation_Helper
                                         ClosestBody = i;
                                     }
                                 }
-                                string ToOut = Command[0] + " " + Command[1] + " " + (ClosestBody == null ? "0" : ClosestBody.ObjectID.ToString()) + "\r\n";
+                                string ToOut = Command[0] + " " + Command[1] + " " + (ClosestBody == null ? "0" : ClosestBody.ObjectID.ToString(CultureInfo.InvariantCulture)) + "\r\n";
                                 Incoming.GetStream().Write(Encoding.ASCII.GetBytes(ToOut), 0, ToOut.Length);
 
                             }
@@ -121,7 +122,7 @@ namespace Gravitation_Helper
                                 ToAdd.Z = GetTSNumber(Command[6]);
                                 ToAdd.WorldClass = (int)Math.Floor(GetTSNumber(Command[7]));
                                 Worlds.Add(ToAdd);
-                                string ToOut = String.Format("ACK {0}\r\n", ToAdd.ObjectID);
+                                string ToOut = String.Format(CultureInfo.InvariantCulture, "ACK {0}\r\n", ToAdd.ObjectID);
                                 Incoming.GetStream().Write(Encoding.ASCII.GetBytes(ToOut), 0, ToOut.Length);
                             }
                             break;
@@ -180,7 +181,7 @@ namespace Gravitation_Helper
             if(retstr.Length == 0)
                 return 0.0;
             else
-                return double.Parse(retstr.ToString());
+                return double.Parse(retstr.ToString(), CultureInfo.InvariantCulture);
         }
     }
 
