@@ -78,8 +78,8 @@ namespace Gravitation_Helper
                                     OutZ += (TempZ / TempDist) * Accel * Total_Distance;
 
                                 }
-                                string ToOut1 = Command[0] + " " + Command[1] + " " + (MaxImpact == null ? "0" : MaxImpact.ObjectID.ToString(CultureInfo.InvariantCulture)) + " " + OutX.ToString(CultureInfo.InvariantCulture) + " " + OutY.ToString(CultureInfo.InvariantCulture) + " " + OutZ.ToString(CultureInfo.InvariantCulture) + "\r\n";
-                                Incoming.GetStream().Write(Encoding.ASCII.GetBytes(ToOut1), 0, ToOut1.Length);
+                                string ToOut = Command[0] + " " + Command[1] + " " + (MaxImpact == null ? "0" : MaxImpact.ObjectID.ToString(CultureInfo.InvariantCulture)) + " " + OutX.ToString(CultureInfo.InvariantCulture) + " " + OutY.ToString(CultureInfo.InvariantCulture) + " " + OutZ.ToString(CultureInfo.InvariantCulture) + "\r\n";
+                                Incoming.GetStream().Write(Encoding.ASCII.GetBytes(ToOut), 0, ToOut.Length);
                             }
                             break;
                         case "CLEAR":
