@@ -148,10 +148,9 @@ namespace Gravitation_Helper
             bool hasDecimal = false;
             bool hasScientific = false;
             StringBuilder retstr = new StringBuilder();
-            char[] tmp = ToParse.ToCharArray();
-            for(int i = 0, j = 0; i < tmp.Length; i++, j++)
+            for(int i = 0, j = 0; i < ToParse.Length; i++, j++)
             {
-                char ch = tmp[i];
+                char ch = ToParse[i];
                 if(ch == '+' || ch == '-')
                 {
                     if(j != 0)
