@@ -28,7 +28,7 @@ namespace Gravitation_Helper
                 int bytesRead = 0;
                 do
                 {
-                    bytesRead = Incoming.GetStream().Read(Bytes, 0, 65536);
+                    bytesRead = Incoming.GetStream().Read(Bytes, 0, Bytes.Length);
                     if(bytesRead == 0)
                     {
                         Console.WriteLine("Lost connection!");
@@ -39,7 +39,7 @@ namespace Gravitation_Helper
                     }
                     AssembledStream += Encoding.ASCII.GetString(Bytes, 0, bytesRead);
                 }
-                while(bytesRead == 65536);
+                while(bytesRead == Bytes.Length);
                 while((EOLIndex = AssembledStream.IndexOf("\r\n")) != -1)
                 {
                     string WholeCommand = AssembledStream.Substring(0, EOLIndex).ToUpperInvariant();
